@@ -361,7 +361,7 @@ namespace PelvaZa.BaseComm
                             }
                             else
                             {
-                                if ((devMsg.m_ySubMessages[iSubMsgIdx++] & 
+                                if ((devMsg.m_ySubMessages[iSubMsgIdx - 1] & 
                                     0x0F) == 2)
                                 {
                                     iRxError = devMsg.m_ySubMessages[devMsg.GetSubMsgLen() - 1];
