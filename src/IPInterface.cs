@@ -308,6 +308,13 @@ namespace PelvaZa.BaseComm
                 // read the data from the TCP connection
                 SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
                 int iRx = theSockId.thisSocket.EndReceive(asyn);
+                // 0 bytes read: the coordinator closed the connection
+                if (iRx == 0)
+                {
+                    Close();
+                    UpdateConnectionStatus(false);
+                    return;
+                }
 
                 string strRx = "";
 
