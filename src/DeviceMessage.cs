@@ -207,7 +207,7 @@ namespace PelvaZa.BaseComm
             m_CRC = tmpCrc;
             
             int iLen = 0; // current constructing pos
-            btToSend = new byte[247];
+            btToSend = new byte[iCrcLen + 4];
             //Head flag 7e7f
             byte[] btBytes = BitConverter.GetBytes(m_usFlag);
             // The flag is sent high byte first, as 7E 7F.
@@ -229,16 +229,19 @@ namespace PelvaZa.BaseComm
             if (btToSend.Count(e => e == 0x7e) > 1)
             {
                 int matchCount = 0;
-                byte[] newBtToSend = new byte[247];
+                byte[] newBtToSend = new byte[btToSend.Count() * 2];
                 newBtToSend[0] = btToSend[0];
                 for (int x = 1; x < btToSend.Count(); x++)
                 {
-                    if (x + matchCount >= btToSend.Count())
+                    if (x + matchCount >= newBtToSend.Count())
                         break;
                     newBtToSend[x + matchCount] = btToSend[x];
+                    // each 0x7E after the first flag byte is sent twice
+                    if (btToSend[x] == 0x7e)
+                        newBtToSend[x + ++matchCount] = 0x7e;
                 }
                 if (matchCount > 0)
-                    newBtToSend.CopyTo(btToSend, 0);
+                    btToSend = newBtToSend;
                 iLen = iLen + matchCount;
             }
 
@@ -270,7 +273,7 @@ namespace PelvaZa.BaseComm
             }
 
             int iLenTmp = 0;
-            byte[] yBufferTmp = new byte[247];
+            byte[] yBufferTmp = new byte[m_ySubMsgLen + 9];
 
             yBufferTmp[iLenTmp++] = m_yStart;
             yBufferTmp[iLenTmp++] = m_yRadioId;

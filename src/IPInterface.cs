@@ -27,8 +27,8 @@ namespace PelvaZa.BaseComm
 
         System.IAsyncResult m_result;
         public System.AsyncCallback m_pfnCallBack;
-        public static System.Net.Sockets.Socket m_clientSocket;
-        private static List<DeviceMessage> m_sMsgListToSend = null;
+        public System.Net.Sockets.Socket m_clientSocket;
+        private List<DeviceMessage> m_sMsgListToSend = null;
 
 
         int m_iBadByteCount = 0;
@@ -38,6 +38,10 @@ namespace PelvaZa.BaseComm
         ushort m_usTmpCrc = 0;
 
         DeviceMessage m_DevMsg = null;
+        // the coordinator id of the frame being parsed, which may arrive over two reads
+        int iTmpCoordid = 0;
+        int iCoordidcnt = 0;
+        byte[] yTmpCoordid = new byte[3];
         List<byte> m_yLogIncomingBytes = new List<byte>();
         List<DeviceMessage> m_DevMsgList = null;
 
@@ -48,7 +52,7 @@ namespace PelvaZa.BaseComm
         public static Timer m_DataSendTimer;
         public static SEMainBuffer m_mainRecord = new SEMainBuffer();
 
-        static string sMsgToLog = "";
+        string sMsgToLog = "";
         #endregion
         #region Private Constructor
         static IPInterface()
@@ -134,6 +138,8 @@ namespace PelvaZa.BaseComm
             catch (SocketException se)
             {
                 s_Log.Error("Exception " + GetIPDbgString() + " " + se.Message);
+                if (m_clientSocket != null)
+                    m_clientSocket.Close();
                 Controller.connectionStatus(new Object[] { Constants.ConnectionForceClosed, se, m_IPAddr });
             }
             return false;
@@ -446,7 +452,8 @@ namespace PelvaZa.BaseComm
                         // sent but not yet received but then re-send will provide duplicate
                         lock (m_sMsgListToSend)
                         {
-                            if (m_sMsgListToSend.Count() > 0)
+                            m_sMsgListToSend.Remove(devMsg);
+                            if (m_sMsgListToSend.Count() > 0 && m_RetryTimer != null)
                             {
                                 m_RetryTimer.Start();
                             }
@@ -584,10 +591,6 @@ namespace PelvaZa.BaseComm
         public void ProcessReceivedData(byte[] yBytesToProcess, int iNoOfBytes)
         {
             byte yValue;
-            int iTmpCoordid = 0;
-            int iCoordidcnt = 0;
-
-            byte[] yTmpCoordid = new byte[3];
 
             for (int i = 0; i < iNoOfBytes; i++)
             {
@@ -754,6 +757,7 @@ namespace PelvaZa.BaseComm
 
                                     m_yLogIncomingBytes.Clear();
                                     AddDeviceMessage(iTmpCoordid);
+                                    m_eNxtRcvState = EnumRxMsgState.kGetFlagFirstByte;
                                     break;
                                 }
                                 m_eNxtRcvState = EnumRxMsgState.kGetFlagFirstByte;
@@ -831,7 +835,8 @@ namespace PelvaZa.BaseComm
         {
             m_ConnectionTimer.Stop();
 
-            TryConnection();
+            if (!TryConnection())
+                StartConnectionTimer();
         }
 
         public static void m_DataReceivedTimer_Elapsed(object source, ElapsedEventArgs e)

@@ -458,7 +458,7 @@ namespace PelvaZa.BaseComm
                                 0x0F;
                             if (iActualLength == 0x03)
                             {
-                                for (int iLoop = 1; iLoop <= 0x40 && iLoop + 3 < devMsg.m_ySubMessages.Length; iLoop += 4)
+                                for (int iLoop = 1; iLoop <= 0x40 && iLoop + 3 < devMsg.GetSubMsgLen(); iLoop += 4)
                                 {
                                     Controller.gsVersion.Add(devMsg.m_ySubMessages[iLoop] + "." +
                                         devMsg.m_ySubMessages[iLoop + 1] + "." +
@@ -471,6 +471,7 @@ namespace PelvaZa.BaseComm
                             transponderFound = true;
                             break;
                         case 0xC0:
+                            iEventTag = devMsg.m_ySubMessages[0x04];
                             iRemainingLength = devMsg.GetSubMsgLen() - 1;
                             int iReceiverReceivedOperation = devMsg.m_ySubMessages[iSubMsgIdx + iTypicalEntry] &
                                 0x0F;
@@ -494,7 +495,7 @@ namespace PelvaZa.BaseComm
                                 //Receiver Load Setting - Failure
                                 Array.Clear(Controller.ReceiverOpStatus, 0, 5);
                                 Array.Copy(devMsg.m_ySubMessages, 1, Controller.ReceiverOpStatus, 0, 5);
-                                Controller.bRxOpStatus = SEDefinition.EnumRxOpResponse.kRxOpAck;
+                                Controller.bRxOpStatus = SEDefinition.EnumRxOpResponse.kRxOpNack;
                                 enumResult = EnumMsgDecodeResult.kMessageDecodeSuccessful;
                             }
                             else if (iReceiverReceivedOperation == 0x0C)

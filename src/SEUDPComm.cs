@@ -54,6 +54,9 @@ namespace PelvaZa.BaseComm
         private static void CloseUDPConnection()
         {
             udpSock.Close();
+            // a closed socket can't be used again: the next start gets a new one, bound anew
+            udpSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            binded = false;
         }
 
         public static void StartUDPBroadCasting()

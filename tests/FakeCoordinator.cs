@@ -124,6 +124,12 @@ namespace PelvaZa.BaseComm.Tests
             Assert.Equal(frame.Take(length), Receive());
         }
 
+        /// <summary>Bytes that came in and were not read yet.</summary>
+        public int Available
+        {
+            get { return m_Socket.Available; }
+        }
+
         public void CloseCoordinatorSide()
         {
             m_Socket.Shutdown(SocketShutdown.Both);

@@ -28,10 +28,16 @@ namespace PelvaZa.BaseComm.Tests
             frame[10] ^= 0x01;
             Assert.False(devMsg.VerifyCRC(frame.Skip(2).ToArray(), length - 2, 0));
             Assert.Equal(" Id 1193046 - 90 01 \n", devMsg.ToString());
+
+            // a 0x7E after the flag is sent twice, so it can't be taken for a flag
+            DeviceMessage withFlag = new DeviceMessage(Id, EnumMsgDirection.MsgToTransponder);
+            withFlag.AddSubMessage(0x7E);
+            length = withFlag.GetMessage(out frame);
+            Assert.Equal(Hex("7E 7F E0 00 01 00 12 34 56 7E 7E D0 4D"), frame.Take(length));
         }
 
         [Fact]
-        public void RefusesLengthsPastTheLimit()
+        public void KeepsMessageLengthsToTheirLimits()
         {
             DeviceMessage toDevice = new DeviceMessage(Id, EnumMsgDirection.MsgToTransponder);
             Assert.False(toDevice.SetSubMsgLen(SEDefinition.kMaxSubMsgLengthToTransponder));
@@ -42,6 +48,13 @@ namespace PelvaZa.BaseComm.Tests
             toDevice.AddSubMessage(0x30);
             byte[] frame;
             Assert.Equal(-1, toDevice.GetMessage(out frame));
+
+            // the longest message from a transponder still frames
+            DeviceMessage longest = new DeviceMessage(Id, EnumMsgDirection.MsgFromTransponder);
+            Assert.True(longest.SetSubMsgLen(239));
+            longest.AddSubMessage(new byte[239], 239);
+            int length = longest.GetMessage(out frame);
+            Assert.True(longest.VerifyCRC(frame.Skip(2).ToArray(), length - 2, 0));
         }
 
         [Fact]
@@ -55,14 +68,32 @@ namespace PelvaZa.BaseComm.Tests
                 Assert.False(HardwareInterface.IsConnectionAlive());
             }
 
+            // a second coordinator gets its own connection, and closing one leaves the other
+            using (FakeCoordinator first = new FakeCoordinator())
+            using (FakeCoordinator second = new FakeCoordinator())
+            {
+                Assert.True(first.Connection.IsOpen());
+                first.Connection.Close();
+                Assert.True(second.Connection.IsOpen());
+            }
+
             TcpListener nobody = new TcpListener(IPAddress.Loopback, 0);
             nobody.Start();
             int port = ((IPEndPoint)nobody.LocalEndpoint).Port;
             nobody.Stop();
-            HardwareInterface.Connect("127.0.0.1", port, Id);
+            Statuses.Clear();
+            IPInterface connection = HardwareInterface.Connect("127.0.0.1", port, Id);
             Assert.True(Until(() => Statuses.Any(s => (Constants)s[0] == Constants.ConnectionForceClosed &&
                 ((SocketException)s[1]).SocketErrorCode == SocketError.ConnectionRefused)));
             Assert.False(HardwareInterface.IsConnectionAlive());
+
+            // it is tried again (every 20 s) until the coordinator answers
+            TcpListener late = new TcpListener(IPAddress.Loopback, port);
+            late.Start();
+            for (int i = 0; i < 5 && !HasStatus(Constants.ConnectionSuccessfull); i++) { }
+            Assert.True(HardwareInterface.IsConnectionAlive());
+            connection.Close();
+            late.Stop();
         }
 
         [Fact]
@@ -87,6 +118,17 @@ namespace PelvaZa.BaseComm.Tests
                 Assert.True(coordinator.Connection.SendData(devMsg));
                 coordinator.Expect("50");
 
+                // sent by the retry timer once the socket is back, and then only once
+                Socket socket = coordinator.Connection.m_clientSocket;
+                coordinator.Connection.m_clientSocket = null;
+                DeviceMessage retried = new DeviceMessage(Id, EnumMsgDirection.MsgToTransponder);
+                retried.AddSubMessage(0x51);
+                Assert.False(coordinator.Connection.SendData(retried));
+                coordinator.Connection.m_clientSocket = socket;
+                coordinator.Expect("51");
+                Thread.Sleep(2500);
+                Assert.Equal(0, coordinator.Available);
+
                 coordinator.Connection.Close();
                 DeviceMessage unsent = new DeviceMessage(Id, EnumMsgDirection.MsgToTransponder);
                 unsent.AddSubMessage(0x50);
@@ -94,7 +136,8 @@ namespace PelvaZa.BaseComm.Tests
                 Assert.True(Until(() => unsent.attempt > SEDefault.MaxMessageRetryLimit));
                 Thread.Sleep(1500);
                 Assert.Equal(SEDefault.MaxMessageRetryLimit + 1, unsent.attempt);
-                Assert.Equal((uint)SEDefault.MaxMessageRetryLimit, coordinator.Record.Status.ulOutgoingRetries);
+                // one retry of the message above, then the limit of this one
+                Assert.Equal((uint)SEDefault.MaxMessageRetryLimit + 1, coordinator.Record.Status.ulOutgoingRetries);
             }
         }
 
@@ -127,6 +170,12 @@ namespace PelvaZa.BaseComm.Tests
                 Assert.True(Until(() => Controller.gsVersion.Count == 3));
                 Assert.Equal(new[] { "1.2.3.4", "5.6.7.8", "10.11.12.13" }, Controller.gsVersion);
                 Assert.Equal(1u, coordinator.Record.Status.ulIncomingRetries);
+
+                // a frame whose coordinator id is split over two reads
+                byte[] split = Frame("C9 00 0E 0F 10 11");
+                coordinator.Connection.ProcessReceivedData(split.Take(7).ToArray(), 7);
+                coordinator.Connection.ProcessReceivedData(split.Skip(7).ToArray(), split.Length - 7);
+                Assert.True(Until(() => Controller.gsVersion.Contains("14.15.16.17")));
             }
         }
 
@@ -189,10 +238,13 @@ namespace PelvaZa.BaseComm.Tests
                 Assert.True(Until(() => Controller.gsVersion.Contains("1.2.3.4")));
                 coordinator.Send("D3 05 06 07 08");
                 Assert.True(Until(() => Controller.gsVersion.Contains("5.6.7.8")));
+                Assert.Equal(new[] { "1.2.3.4", "5.6.7.8" }, Controller.gsVersion);
                 coordinator.Send("C5 01 25 00 00 01 00 00 02");
                 Assert.True(Until(() => Controller.gsAvailableReceivers.Contains("1-2-5-0-1")));
                 coordinator.Send("C6 01 02 03 04 05");
                 Assert.True(Until(() => Controller.ReceiverOpStatus.SequenceEqual(Hex("01 02 03 04 05"))));
+                coordinator.Send("C7 01 02 03 04 06");
+                Assert.True(Until(() => Controller.bRxOpStatus == SEDefinition.EnumRxOpResponse.kRxOpNack));
             }
         }
 
@@ -271,6 +323,13 @@ namespace PelvaZa.BaseComm.Tests
                     Assert.Equal(tag, udp.TransmitUDPPacketToCoordinator(new List<byte> { 0x11, 0x22, 0x33 })[9]);
                 }
                 Assert.Equal(0, udp.TransmitUDPPacketToCoordinator(new List<byte> { 0x11, 0x22, 0x33 })[9]);
+
+                // stopped and started again, it still sends
+                SEUDPComm.StopUDPBroadCasting();
+                SEUDPComm.StartUDPBroadCasting();
+                SEUDPComm.broadcast = (IPEndPoint)coordinator.Client.LocalEndPoint;
+                udp.UDPSend(packet, null);
+                Assert.Equal(packet, coordinator.Receive(ref from));
             }
         }
     }

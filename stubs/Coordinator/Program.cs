@@ -53,8 +53,9 @@ namespace PelvaZa.BaseComm.Stubs
 
         /// <summary>
         /// Each frame was encrypted on its own, so frames read together decrypt with the padding
-        /// of all but the last still in place: each frame is 11 bytes plus its length byte, and
-        /// the next starts at the following 16-byte boundary.
+        /// of all but the last still in place: each frame is 11 bytes plus its length byte, each
+        /// 0x7E after its first byte sent twice, and the next starts at the following 16-byte
+        /// boundary.
         /// </summary>
         private static void PrintReceived(Socket socket, AESEncryption aesCrypt)
         {
@@ -66,11 +67,18 @@ namespace PelvaZa.BaseComm.Stubs
                 while ((read = socket.Receive(buffer)) > 0)
                 {
                     byte[] data = aesCrypt.DecryptBytes(buffer.Take(read).ToArray());
-                    for (int offset = 0; offset + 5 <= data.Length; offset += ((data[offset + 4] + 11) / 16 + 1) * 16)
+                    for (int offset = 0; offset + 5 <= data.Length; )
                     {
-                        int length = Math.Min(data[offset + 4] + 11, data.Length - offset);
-                        bool crcOk = crcCheck.VerifyCRC(data.Skip(offset + 2).ToArray(), length - 2, 0);
-                        Console.WriteLine("RX " + ToHex(data, offset, length) + (crcOk ? "CRC ok" : "CRC BAD"));
+                        List<byte> frame = new List<byte> { data[offset] };
+                        int end = offset + 1;
+                        for (; end < data.Length && frame.Count < data[offset + 4] + 11; end++)
+                        {
+                            frame.Add(data[end]);
+                            if (data[end] == 0x7E && end + 1 < data.Length && data[end + 1] == 0x7E) end++;
+                        }
+                        bool crcOk = crcCheck.VerifyCRC(frame.Skip(2).ToArray(), frame.Count - 2, 0);
+                        Console.WriteLine("RX " + ToHex(frame.ToArray(), 0, frame.Count) + (crcOk ? "CRC ok" : "CRC BAD"));
+                        offset += ((end - offset) / 16 + 1) * 16;
                     }
                 }
             }
