@@ -29,7 +29,7 @@ namespace PelvaZa.BaseComm
             get
             {
                 // Bit 0x04 of the start byte marks a retransmission.
-                if ((m_yStart & 0x04) != 0) // retransmit bit is "1"
+                if ((m_yStart & SEDefinition.kRetransmitBit) != 0) // retransmit bit is "1"
                     return true;
                 else
                     return false;
@@ -39,7 +39,7 @@ namespace PelvaZa.BaseComm
                 // Assigning false leaves the bit unchanged. The setter can only turn the
                 // retransmit flag on.
                 if (value)
-                    m_yStart |= 0x04;
+                    m_yStart |= SEDefinition.kRetransmitBit;
             }
         }
 
@@ -99,7 +99,7 @@ namespace PelvaZa.BaseComm
         {
             m_usFlag = 0x7E7F;
             m_yRadioId = 0x00;
-            m_ySubMessages = new byte[240];
+            m_ySubMessages = new byte[SEDefinition.kMaxSubMsgLength];
             m_ySubMsgLen = 0x00;
             m_iMsgLocalLen = 0;
             m_eMsgDirection = msgDir;
@@ -108,7 +108,7 @@ namespace PelvaZa.BaseComm
             // current m_yStart, which is 0 on a new instance.
             if (msgDir == EnumMsgDirection.MsgToTransponder)
             {
-                m_yStart = 0xE0;
+                m_yStart = SEDefinition.kMsgToTransponder;
             }
         }
 
@@ -119,9 +119,9 @@ namespace PelvaZa.BaseComm
         {
             int iMaxLen = 0;
             if (m_eMsgDirection == EnumMsgDirection.MsgFromTransponder)
-                iMaxLen = 240;
+                iMaxLen = SEDefinition.kMaxSubMsgLength;
             else
-                iMaxLen = 28;
+                iMaxLen = SEDefinition.kMaxSubMsgLengthToTransponder;
 
             // The limit depends on direction: 240 bytes from a transponder, 28 otherwise. A length
             // equal to the limit is rejected.
@@ -166,9 +166,9 @@ namespace PelvaZa.BaseComm
         {
             int iMaxLen = 0;
             if (m_eMsgDirection == EnumMsgDirection.MsgFromTransponder)
-                iMaxLen = 240;
+                iMaxLen = SEDefinition.kMaxSubMsgLength;
             else
-                iMaxLen = 28;
+                iMaxLen = SEDefinition.kMaxSubMsgLengthToTransponder;
 
             // The limit is checked only once a length has been set. With a zero length, the
             // 240-byte array is the only bound.
@@ -226,7 +226,7 @@ namespace PelvaZa.BaseComm
             iLen += btBytes.Length;
         
            // deal with the open flag in the message
-            if (btToSend.Count(e => e == 0x7e) > 1)
+            if (btToSend.Count(e => e == SEDefinition.kFirstFlagByte) > 1)
             {
                 int matchCount = 0;
                 byte[] newBtToSend = new byte[btToSend.Count() * 2];
@@ -237,8 +237,8 @@ namespace PelvaZa.BaseComm
                         break;
                     newBtToSend[x + matchCount] = btToSend[x];
                     // each 0x7E after the first flag byte is sent twice
-                    if (btToSend[x] == 0x7e)
-                        newBtToSend[x + ++matchCount] = 0x7e;
+                    if (btToSend[x] == SEDefinition.kFirstFlagByte)
+                        newBtToSend[x + ++matchCount] = SEDefinition.kFirstFlagByte;
                 }
                 if (matchCount > 0)
                     btToSend = newBtToSend;

@@ -48,7 +48,7 @@ namespace PelvaZa.BaseComm
         public static Timer m_DataReceivedTimer;
         public static MessageProcessor m_MsgProcessor;
 
-        public static MessageQueue m_MsgQueueToDevice = new MessageQueue(100);
+        public static MessageQueue m_MsgQueueToDevice = new MessageQueue(SEDefinition.kMaxMessageQueueSize);
         public static Timer m_DataSendTimer;
         public static SEMainBuffer m_mainRecord = new SEMainBuffer();
 
@@ -242,7 +242,7 @@ namespace PelvaZa.BaseComm
             {
                 // create the timer
                 s_Log.Debug("Send failed, starting retry timer - creating new");
-                m_RetryTimer = new System.Timers.Timer(1000);
+                m_RetryTimer = new System.Timers.Timer(SEDefinition.k1SecTimerInterval);
                 m_RetryTimer.AutoReset = false;    // if this is not set to false then you need to remember to stop the Timer in the processing function
                 m_RetryTimer.Elapsed += new ElapsedEventHandler(m_RetryTimer_Elapsed);
                 m_RetryTimer.Enabled = true;
@@ -608,7 +608,7 @@ namespace PelvaZa.BaseComm
                 {
                     case EnumRxMsgState.kGetFlagFirstByte:
                         {
-                            if (yValue == 0x7E)
+                            if (yValue == SEDefinition.kFirstFlagByte)
                             {
                                 m_yLogIncomingBytes.Clear();
                                 m_yLogIncomingBytes.Add(yValue); // this one of 0x7e
@@ -627,7 +627,7 @@ namespace PelvaZa.BaseComm
                     case EnumRxMsgState.kGetFlagSecondByte:
                         {
                             // for the next byte transaction type
-                            if (yValue == 0xFF)
+                            if (yValue == SEDefinition.kSecondFlagByte)
                             {
                                 m_yLogIncomingBytes.Add(yValue); // this 0xFF
 
@@ -638,7 +638,7 @@ namespace PelvaZa.BaseComm
                                 m_iBadByteCount++;
                                 // all bad - so reset back to first state or flag 
                                 // also in case we get flag re-set to second byte of flag state event
-                                if (yValue != 0x7E)
+                                if (yValue != SEDefinition.kFirstFlagByte)
                                     m_eNxtRcvState = EnumRxMsgState.kGetFlagFirstByte;
                             }
                             break;
@@ -646,9 +646,9 @@ namespace PelvaZa.BaseComm
                     case EnumRxMsgState.kGetStartByte:
                         {
                             int iMask = 0;
-                            iMask = yValue & 0xE8;
+                            iMask = yValue & SEDefinition.kBothStartByteMask;
 
-                            if (iMask == 0xE0) // Check incoming msg Start or Direction Byte
+                            if (iMask == SEDefinition.kBothStartByteFixedBits) // Check incoming msg Start or Direction Byte
                             {
                                 m_yLogIncomingBytes.Add(yValue);
                                 m_DevMsg.m_yStart = yValue;
@@ -661,7 +661,7 @@ namespace PelvaZa.BaseComm
                         }
                     case EnumRxMsgState.kGetRadioID:
                         {
-                            if (yValue != 0x7E)
+                            if (yValue != SEDefinition.kFirstFlagByte)
                             {
                                 m_yLogIncomingBytes.Add(yValue);
                                 m_DevMsg.m_yRadioId = yValue;
@@ -674,7 +674,7 @@ namespace PelvaZa.BaseComm
 
                     case EnumRxMsgState.kGetMessageLength:
                         {
-                            if (yValue <= 220 && yValue > 0) // MSG Length should not exceed 220 Bytes 
+                            if (yValue <= SEDefinition.kMaxReceiveMessageLength && yValue > 0) // MSG Length should not exceed 220 Bytes 
                             {
                                 m_yLogIncomingBytes.Add(yValue);
                                 m_DevMsg.SetSubMsgLen(yValue);
@@ -689,7 +689,7 @@ namespace PelvaZa.BaseComm
                         {
                             m_yLogIncomingBytes.Add(yValue);
                             m_DevMsg.m_yTransponderId = yValue;
-                            m_bFoundFirstFlagByte = (yValue == 0x7E) ? true : false;
+                            m_bFoundFirstFlagByte = (yValue == SEDefinition.kFirstFlagByte) ? true : false;
 
                             m_eNxtRcvState = EnumRxMsgState.kGetCoordinator_ID;
                             break;
@@ -713,7 +713,7 @@ namespace PelvaZa.BaseComm
                             m_yLogIncomingBytes.Add(yValue);
 
                             m_DevMsg.AddSubMessage(yValue);
-                            m_bFoundFirstFlagByte = (yValue == 0x7E) ? true : false;
+                            m_bFoundFirstFlagByte = (yValue == SEDefinition.kFirstFlagByte) ? true : false;
                             m_iCurrentBytePointer++;
                             if (m_iCurrentBytePointer == m_DevMsg.GetSubMsgLen())
                             {
@@ -741,14 +741,14 @@ namespace PelvaZa.BaseComm
                                 LogIncomingErrorMessage(m_DevMsg.m_yTransponderId);
                             }
 
-                            m_bFoundFirstFlagByte = (yValue == 0x7E) ? true : false;
+                            m_bFoundFirstFlagByte = (yValue == SEDefinition.kFirstFlagByte) ? true : false;
                             break;
                         }
                     case EnumRxMsgState.kGetCRC_LSB:
                         {
                             if ((m_DevMsg.m_CRC & 0xFF) == yValue)
                             {
-                                if ((m_DevMsg.m_yStart & 0xF8) == 0xF0) // check if direction from Transponder
+                                if ((m_DevMsg.m_yStart & SEDefinition.kStartByteMask) == SEDefinition.kStartByteFixedBits) // check if direction from Transponder
                                 {
                                     m_yLogIncomingBytes.Add(yValue);
 
@@ -772,7 +772,7 @@ namespace PelvaZa.BaseComm
                 // Resend event for current state
                 if (bStateResend)
                 {
-                    if (yValue == 0x7E)
+                    if (yValue == SEDefinition.kFirstFlagByte)
                     {
                         m_eNxtRcvState = EnumRxMsgState.kGetFlagSecondByte;
                     }
@@ -782,7 +782,7 @@ namespace PelvaZa.BaseComm
                     }
                     bStateResend = false;
                 }
-                if (m_iBadByteCount >= 1000)
+                if (m_iBadByteCount >= SEDefinition.kMaxBadBytesAllowed)
                 {
                     m_iBadByteCount = 0;
                 }

@@ -14,7 +14,7 @@ namespace PelvaZa.BaseComm
         /// <summary>
         /// local message queue
         /// </summary>
-        private MessageQueue localMsgQueue = new MessageQueue(100);
+        private MessageQueue localMsgQueue = new MessageQueue(SEDefinition.kMaxMessageQueueSize);
 
         private SEMainBuffer seMainBuff = new SEMainBuffer();
 
@@ -138,11 +138,11 @@ namespace PelvaZa.BaseComm
                 {
                     bool newInput = true;
 
-                    iMsg = devMsg.m_ySubMessages[iSubMsgIdx] & 0xF0;
+                    iMsg = devMsg.m_ySubMessages[iSubMsgIdx] & SEDefinition.kMessageTypeBit;
                     switch (iMsg)
                     {
-                        case 0x10:
-                        case 0xE0: // New Status Byte for CH5
+                        case SEDefinition.kAlarmTestMessage:
+                        case SEDefinition.kVerboseAlarmTestMessage: // New Status Byte for CH5
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (iSubMsgIdx > devMsg.GetSubMsgLen())
                             {
@@ -163,7 +163,7 @@ namespace PelvaZa.BaseComm
                             }
                             iAudioEntries = devMsg.m_ySubMessages[iSubMsgIdx + iTypicalEntry + 
                                 1 + iExtendedEntriesFlag] & 0x0F;
-                            if (iMsg == 0xE0)
+                            if (iMsg == SEDefinition.kVerboseAlarmTestMessage)
                             {
                                 iInputState = 4; // 4 Typical Entries
                             }
@@ -269,7 +269,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += iLength;
                             transponderFound = true;
                             break;
-                        case 0x00:
+                        case SEDefinition.kTransponderOKResponse:
                             int iAckresult = 0;
                             enumResult = ProcessTransponderOkResponse(devMsg, iSubMsgIdx, out iAckresult);
                             iEventTag = devMsg.m_ySubMessages[0x04];
@@ -286,7 +286,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry++;
                             transponderFound = true;
                             break;
-                        case 0x20:
+                        case SEDefinition.kTransponderTrouble:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (iSubMsgIdx > devMsg.GetSubMsgLen())
                             {
@@ -301,7 +301,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 2;
                             transponderFound = true;
                             break;
-                        case 0x30:
+                        case SEDefinition.kTransponderTroubleRestored:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (iSubMsgIdx > devMsg.GetSubMsgLen())
                             {
@@ -316,7 +316,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 2;
                             transponderFound = true;
                             break;
-                        case 0x40:
+                        case SEDefinition.kMUXBusPointTrouble:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (iSubMsgIdx > devMsg.GetSubMsgLen())
                             {
@@ -331,7 +331,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 3;
                             transponderFound = true;
                             break;
-                        case 0x50:
+                        case SEDefinition.kMUXBusPointTroubleRestored:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (iSubMsgIdx > devMsg.GetSubMsgLen())
                             {
@@ -346,7 +346,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 3;
                             transponderFound = true;
                             break;
-                        case 0x70:
+                        case SEDefinition.kTransponderEventAcknowledge:
                             int iAckResult = 0;
                             iAckResult = HandleEventAcknowledge(devMsg, iSubMsgIdx + 1);
                             iEventTag = devMsg.m_ySubMessages[0x04];
@@ -382,7 +382,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 4;
                             transponderFound = true;
                             break;
-                        case 0x60:
+                        case SEDefinition.kDeviceStatusMapResponse:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (iSubMsgIdx > devMsg.GetSubMsgLen())
                             {
@@ -397,7 +397,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 9;
                             transponderFound = true;
                             break;
-                        case 0xA0:
+                        case SEDefinition.kRequestTransTroublesResponse:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (iSubMsgIdx > devMsg.GetSubMsgLen())
                             {
@@ -412,7 +412,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 3;
                             transponderFound = true;
                             break;
-                        case 0x80:
+                        case SEDefinition.kMaintenanceLevelMap:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             iAudioEntries = devMsg.m_ySubMessages[iSubMsgIdx + iTypicalEntry + 1];
                             iLength = 5 + (iAudioEntries * 2);
@@ -422,7 +422,7 @@ namespace PelvaZa.BaseComm
                             enumResult = EnumMsgDecodeResult.kMessageDecodeSuccessful;
                             transponderFound = true;
                             break;
-                        case 0x90:
+                        case SEDefinition.kTransReadConfigurationData:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if ((devMsg.m_ySubMessages[iSubMsgIdx++] & SEDefault.LSBMask) != 0)
                             {
@@ -437,7 +437,7 @@ namespace PelvaZa.BaseComm
                                 transponderFound = true;
                             }
                             break;
-                        case 0xB0:
+                        case SEDefinition.kTransReadOutputData:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if (devMsg.m_ySubMessages[iSubMsgIdx] == 0xB2)
                             {
@@ -452,7 +452,7 @@ namespace PelvaZa.BaseComm
                             iTypicalEntry += 2;
                             transponderFound = true;
                             break;
-                        case 0xD0:
+                        case SEDefinition.kTransponderDebugMessage:
                             iRemainingLength = devMsg.GetSubMsgLen() - 1;
                             int iActualLength = devMsg.m_ySubMessages[iSubMsgIdx + iTypicalEntry] &
                                 0x0F;
@@ -470,7 +470,7 @@ namespace PelvaZa.BaseComm
                             enumResult = EnumMsgDecodeResult.kMessageDecodeSuccessful;
                             transponderFound = true;
                             break;
-                        case 0xC0:
+                        case SEDefinition.kCoordinatorSubMessage:
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             iRemainingLength = devMsg.GetSubMsgLen() - 1;
                             int iReceiverReceivedOperation = devMsg.m_ySubMessages[iSubMsgIdx + iTypicalEntry] &
