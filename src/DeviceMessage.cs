@@ -29,10 +29,7 @@ namespace PelvaZa.BaseComm
             get
             {
                 // Bit 0x04 of the start byte marks a retransmission.
-                if ((m_yStart & SEDefinition.kRetransmitBit) != 0) // retransmit bit is "1"
-                    return true;
-                else
-                    return false;
+                return (m_yStart & SEDefinition.kRetransmitBit) != 0;
             }
             set
             {
@@ -193,10 +190,9 @@ namespace PelvaZa.BaseComm
             btToSend = null;
             ushort tmpCrc; 
             //calculate the crc
-            byte[] yBufferCrc = new byte[247];
-            int iCrcLen = 0;
-            bool bCalCrc = CalculateCRC(out yBufferCrc, out iCrcLen, out tmpCrc);
-            if (bCalCrc == false)
+            byte[] yBufferCrc;
+            int iCrcLen;
+            if (!CalculateCRC(out yBufferCrc, out iCrcLen, out tmpCrc))
             {
                 s_Log.Error("Error in generating CRC");
                 return -1;
@@ -258,11 +254,10 @@ namespace PelvaZa.BaseComm
             yCrcCalc = null;
             iLen = 0;
             tmpCrc = 0;
-            // When no length was set, the number of bytes added is used instead. byte.Parse throws
-            // if that count exceeds 255.
+            // When no length was set, the number of bytes added is used instead.
             if(m_ySubMsgLen==0)
         {
-                m_ySubMsgLen = byte.Parse(this.m_iMsgLocalLen.ToString());
+                m_ySubMsgLen = (byte)m_iMsgLocalLen;
         }
             // The declared length must equal the number of bytes actually added, or no CRC is
             // produced.
@@ -343,10 +338,7 @@ namespace PelvaZa.BaseComm
 
             tmpCrc = j;
          
-            if (tmpCrc == 0)
-                return true;
-            else
-                return false;
+            return tmpCrc == 0;
 
         }
 

@@ -117,8 +117,7 @@ namespace PelvaZa.BaseComm
                 {
                     m_clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     IPAddress ipAdd = IPAddress.Parse(m_IPAddr);
-                    int iPortNo = m_IPPort;
-                    IPEndPoint remoteEP = new IPEndPoint(ipAdd, iPortNo);
+                    IPEndPoint remoteEP = new IPEndPoint(ipAdd, m_IPPort);
                     //Connect to the remote host..
                     m_clientSocket.Connect(remoteEP);
                     if (m_clientSocket.Connected)
@@ -150,11 +149,7 @@ namespace PelvaZa.BaseComm
         {
             foreach (SETrpBuff trpbf in m_Transponders)
             {
-                if (connectionstate)
-                    trpbf.Connected = true;
-                else
-                    trpbf.Connected = false;
-
+                trpbf.Connected = connectionstate;
             }
         }
 
@@ -265,7 +260,7 @@ namespace PelvaZa.BaseComm
             {
                 if (m_sMsgListToSend.Count() == 0)
                 {
-                    StopRetryTimer((DeviceMessage)null);
+                    StopRetryTimer(null);
                     return;
                 }
                 else
@@ -322,13 +317,6 @@ namespace PelvaZa.BaseComm
                     return;
                 }
 
-                string strRx = "";
-
-                for (int i = 0; i < iRx; i++)
-                {
-                    strRx += string.Format("{0:X2} ", theSockId.dataBuffer[i]);
-                }
-
                 // copy to a buffer covering size received rather than just the 1024 buffer - sort out below
                 Array.Resize(ref theSockId.dataBuffer, iRx);
                 dataBuffer = theSockId.dataBuffer;
@@ -336,7 +324,7 @@ namespace PelvaZa.BaseComm
 
                 decData = aesCrypt.DecryptBytes(dataBuffer);
 
-                strRx = "";
+                string strRx = "";
                 for (int i = 0; i < decData.Length; i++)
                 {
                     strRx += string.Format("{0:X2} ", decData[i]);
@@ -434,14 +422,6 @@ namespace PelvaZa.BaseComm
                     return false;
                 }
 
-                strTx = "";
-
-                for (int i = 0; i < encData.Length; i++)
-                {
-                    strTx += string.Format("{0:X2} ", encData[i]);
-                }
-
-
                 if (m_clientSocket != null)
                 {
                     LogOutgoingMessage(inData, txlen);
@@ -499,13 +479,7 @@ namespace PelvaZa.BaseComm
             SETrpBuff existTrpBuf = m_Transponders.Find(
                 (tmptrpbuf) => { return tmptrpbuf.m_TrpId == trpid; });
 
-            if (existTrpBuf != null)
-            {
-                return true;
-            }
-
-            return false;
-
+            return existTrpBuf != null;
         }
 
         /// <summary>
@@ -518,13 +492,7 @@ namespace PelvaZa.BaseComm
             SETrpBuff existTrpBuf = m_Transponders.Find(
                 (tmptrpbuf) => { return tmptrpbuf.m_componentId == cmptId; });
 
-            if (existTrpBuf != null)
-            {
-                return true;
-            }
-
-            return false;
-
+            return existTrpBuf != null;
         }
 
         public bool AddTransponder(SETrpBuff trpbuf)
@@ -602,7 +570,6 @@ namespace PelvaZa.BaseComm
 
                 /* HANDLE STATE EVENTS
                  */
-                bStateResend = false;
 
                 switch (m_eNxtRcvState)
                 {
@@ -645,8 +612,7 @@ namespace PelvaZa.BaseComm
                         }
                     case EnumRxMsgState.kGetStartByte:
                         {
-                            int iMask = 0;
-                            iMask = yValue & SEDefinition.kBothStartByteMask;
+                            int iMask = yValue & SEDefinition.kBothStartByteMask;
 
                             if (iMask == SEDefinition.kBothStartByteFixedBits) // Check incoming msg Start or Direction Byte
                             {
@@ -689,7 +655,7 @@ namespace PelvaZa.BaseComm
                         {
                             m_yLogIncomingBytes.Add(yValue);
                             m_DevMsg.m_yTransponderId = yValue;
-                            m_bFoundFirstFlagByte = (yValue == SEDefinition.kFirstFlagByte) ? true : false;
+                            m_bFoundFirstFlagByte = yValue == SEDefinition.kFirstFlagByte;
 
                             m_eNxtRcvState = EnumRxMsgState.kGetCoordinator_ID;
                             break;
@@ -713,7 +679,7 @@ namespace PelvaZa.BaseComm
                             m_yLogIncomingBytes.Add(yValue);
 
                             m_DevMsg.AddSubMessage(yValue);
-                            m_bFoundFirstFlagByte = (yValue == SEDefinition.kFirstFlagByte) ? true : false;
+                            m_bFoundFirstFlagByte = yValue == SEDefinition.kFirstFlagByte;
                             m_iCurrentBytePointer++;
                             if (m_iCurrentBytePointer == m_DevMsg.GetSubMsgLen())
                             {
@@ -741,7 +707,7 @@ namespace PelvaZa.BaseComm
                                 LogIncomingErrorMessage(m_DevMsg.m_yTransponderId);
                             }
 
-                            m_bFoundFirstFlagByte = (yValue == SEDefinition.kFirstFlagByte) ? true : false;
+                            m_bFoundFirstFlagByte = yValue == SEDefinition.kFirstFlagByte;
                             break;
                         }
                     case EnumRxMsgState.kGetCRC_LSB:
@@ -780,7 +746,6 @@ namespace PelvaZa.BaseComm
                     {
                         m_eNxtRcvState = EnumRxMsgState.kGetFlagFirstByte;
                     }
-                    bStateResend = false;
                 }
                 if (m_iBadByteCount >= SEDefinition.kMaxBadBytesAllowed)
                 {

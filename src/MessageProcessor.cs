@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PelvaZa.BaseComm;
 using log4net;
 
 namespace PelvaZa.BaseComm
@@ -53,10 +52,7 @@ namespace PelvaZa.BaseComm
                 }
             }
 
-            if (localMsgQueue.Count > 0)
-                return true;
-            else
-                return false;
+            return localMsgQueue.Count > 0;
 
         }
 
@@ -347,8 +343,7 @@ namespace PelvaZa.BaseComm
                             transponderFound = true;
                             break;
                         case SEDefinition.kTransponderEventAcknowledge:
-                            int iAckResult = 0;
-                            iAckResult = HandleEventAcknowledge(devMsg, iSubMsgIdx + 1);
+                            int iAckResult = HandleEventAcknowledge(devMsg, iSubMsgIdx + 1);
                             iEventTag = devMsg.m_ySubMessages[0x04];
                             if ((devMsg.m_ySubMessages[iSubMsgIdx++] & 
                                 0x0F) == 0)
@@ -727,11 +722,7 @@ namespace PelvaZa.BaseComm
  
         public bool IsExist(int evttag)
         {
-            if (eventtag == evttag)
-            {
-                return true;
-            }
-            return false;
+            return eventtag == evttag;
         }
 
         public override string ToString()
@@ -852,12 +843,11 @@ namespace PelvaZa.BaseComm
 
         private static TransponderCommandSent IsCommandSentExist(int evtid)
         {
-            TransponderCommandSent transponderCmdSent = m_commandsSentList.Find(
+            return m_commandsSentList.Find(
                 delegate(TransponderCommandSent tmpcmd)
                 {
                     return tmpcmd.IsExist(evtid);
                 });
-            return transponderCmdSent;
         }
 
         /// <summary>

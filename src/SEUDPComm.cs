@@ -41,7 +41,7 @@ namespace PelvaZa.BaseComm
                 }
             }
             groupEP = new IPEndPoint(IPAddress.Parse(strIPAddress), 19999);
-            senderRemote = (EndPoint)groupEP;
+            senderRemote = groupEP;
             // The socket is static, so binding it a second time would throw; the flag keeps repeat
             // opens to a single bind on port 19999.
             if (!binded)
