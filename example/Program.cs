@@ -23,7 +23,7 @@ namespace PelvaZa.BaseComm.Example
                 " type " + tx.Type + " ageing " + tx.Ageing + " configuration " + tx.ConfigurationByte +
                 " version " + tx.Version + " model " + tx.Model);
             Controller.ipConflictResponse = response => Console.WriteLine("IP conflict response: " + response);
-            Controller.ScanTransmitterStated = true;
+            Controller.ScanTransmitterStarted = true;
 
             IPInterface connection = HardwareInterface.Connect(address, port, coordinatorId);
             for (int i = 0; i < 50 && !HardwareInterface.IsConnectionAlive(); i++)

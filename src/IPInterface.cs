@@ -39,9 +39,9 @@ namespace PelvaZa.BaseComm
 
         DeviceMessage m_DevMsg = null;
         // the coordinator id of the frame being parsed, which may arrive over two reads
-        int iTmpCoordid = 0;
-        int iCoordidcnt = 0;
-        byte[] yTmpCoordid = new byte[3];
+        int m_iCoordinatorId = 0;
+        int m_iCoordinatorIdByteCount = 0;
+        byte[] m_yCoordinatorIdBytes = new byte[3];
         List<byte> m_yLogIncomingBytes = new List<byte>();
         List<DeviceMessage> m_DevMsgList = null;
 
@@ -662,14 +662,14 @@ namespace PelvaZa.BaseComm
                         }
                     case EnumRxMsgState.kGetCoordinator_ID:
                         {
-                            yTmpCoordid[iCoordidcnt++] = yValue;
-                            if (iCoordidcnt == 3)
+                            m_yCoordinatorIdBytes[m_iCoordinatorIdByteCount++] = yValue;
+                            if (m_iCoordinatorIdByteCount == 3)
                             {
-                                iTmpCoordid = (int)Controller.GetCoordinatorID(yTmpCoordid);
-                                m_DevMsg.m_yTransponderId = iTmpCoordid;
+                                m_iCoordinatorId = (int)Controller.GetCoordinatorID(m_yCoordinatorIdBytes);
+                                m_DevMsg.m_yTransponderId = m_iCoordinatorId;
 
                                 m_eNxtRcvState = EnumRxMsgState.kGetSubMessages;
-                                iCoordidcnt = 0;
+                                m_iCoordinatorIdByteCount = 0;
                             }
                             break;
                         }
@@ -722,7 +722,7 @@ namespace PelvaZa.BaseComm
                                     LogIncomingMessage(m_yLogIncomingBytes);
 
                                     m_yLogIncomingBytes.Clear();
-                                    AddDeviceMessage(iTmpCoordid);
+                                    AddDeviceMessage(m_iCoordinatorId);
                                     m_eNxtRcvState = EnumRxMsgState.kGetFlagFirstByte;
                                     break;
                                 }
@@ -893,19 +893,19 @@ namespace PelvaZa.BaseComm
 
         public void LogIncomingMessage(byte[] rcvdBytes, int iTotalBytes)
         {
-            string sBeaconTrammit = "";
+            string sDirection = "";
             if (iTotalBytes <= 0) return;
             for (int count = 0; count < iTotalBytes; count++)
             {
                 if (rcvdBytes[count] == 0x55)
                 {
-                    sBeaconTrammit = "Transponder -> ";
+                    sDirection = "Transponder -> ";
                 }
                 else
                     sMsgToLog += string.Format("{0:X2} ", rcvdBytes[count]);
 
             }
-            sMsgToLog = sBeaconTrammit + sMsgToLog;
+            sMsgToLog = sDirection + sMsgToLog;
             if (sMsgToLog.Length > 42)
                 s_Log.Debug(sMsgToLog);
             sMsgToLog = "";
@@ -914,15 +914,15 @@ namespace PelvaZa.BaseComm
         public void LogIncomingMessage(List<byte> rcvdBytes)
         {
             if (rcvdBytes == null || rcvdBytes.Count() == 0) return;
-            string sBeaconTrammit = "Transponder -> ";
+            string sDirection = "Transponder -> ";
 
             foreach (var byteVal in rcvdBytes)
             {
                 sMsgToLog += string.Format("{0:X2} ", byteVal);
             }
-            sBeaconTrammit = sBeaconTrammit + sMsgToLog;
-            if (sBeaconTrammit.Length > 42)
-                s_Log.Debug(sBeaconTrammit);
+            sDirection = sDirection + sMsgToLog;
+            if (sDirection.Length > 42)
+                s_Log.Debug(sDirection);
             sMsgToLog = "";
         }
 

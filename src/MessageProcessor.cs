@@ -242,7 +242,7 @@ namespace PelvaZa.BaseComm
                                 s_Log.Info("Version Byte : " + transmitterInfo.Version);
                                 s_Log.Info("Model Byte : " + transmitterInfo.Model);
 
-                                if (Controller.ScanTransmitterStated == true)
+                                if (Controller.ScanTransmitterStarted)
                                 {
                                     if (transmitterInfo.ConfigurationByte != 0)
                                     {
@@ -586,8 +586,8 @@ namespace PelvaZa.BaseComm
                             else if (iReceiverReceivedOperation == 0x05)
                             {
                                 int numOfDetectedReceivers = devMsg.m_ySubMessages[0x01];
-                                byte[] iSubReceiverID = new byte[4];
-                                byte[] iPrimaryReceiverID = new byte[4];
+                                byte[] ySubReceiverID = new byte[4];
+                                byte[] yPrimaryReceiverID = new byte[4];
 
                                 for (int i = 2; i <= numOfDetectedReceivers * 7 && i + 6 < devMsg.m_ySubMessages.Length; i += 7)
                                 {
@@ -596,15 +596,15 @@ namespace PelvaZa.BaseComm
                                     int iReceiverStatus = 0;
                                     iSignalStrength = devMsg.m_ySubMessages[i] & 0x1F;
                                     iCommunicationMethod = (devMsg.m_ySubMessages[i] & 0xC0) >> 6;
-                                    iSubReceiverID[0] = devMsg.m_ySubMessages[i + 1];
-                                    iSubReceiverID[1] = devMsg.m_ySubMessages[i + 2];
-                                    iSubReceiverID[2] = devMsg.m_ySubMessages[i + 3];
-                                    iPrimaryReceiverID[0] = devMsg.m_ySubMessages[i + 4];
-                                    iPrimaryReceiverID[1] = devMsg.m_ySubMessages[i + 5];
-                                    iPrimaryReceiverID[2] = devMsg.m_ySubMessages[i + 6];
+                                    ySubReceiverID[0] = devMsg.m_ySubMessages[i + 1];
+                                    ySubReceiverID[1] = devMsg.m_ySubMessages[i + 2];
+                                    ySubReceiverID[2] = devMsg.m_ySubMessages[i + 3];
+                                    yPrimaryReceiverID[0] = devMsg.m_ySubMessages[i + 4];
+                                    yPrimaryReceiverID[1] = devMsg.m_ySubMessages[i + 5];
+                                    yPrimaryReceiverID[2] = devMsg.m_ySubMessages[i + 6];
                                     iReceiverStatus = (devMsg.m_ySubMessages[i] & 0x20) >> 5;
-                                    Controller.gsAvailableReceivers.Add(Controller.GetRecevierID(iSubReceiverID).ToString() + "-" +
-                                        Controller.GetRecevierID(iPrimaryReceiverID).ToString() + "-" + iSignalStrength + "-" +
+                                    Controller.gsAvailableReceivers.Add(Controller.GetReceiverID(ySubReceiverID).ToString() + "-" +
+                                        Controller.GetReceiverID(yPrimaryReceiverID).ToString() + "-" + iSignalStrength + "-" +
                                         iCommunicationMethod + "-" + iReceiverStatus);
                                 }
                                 iTypicalEntry += iRemainingLength;

@@ -69,9 +69,9 @@ namespace PelvaZa.BaseComm
             CloseUDPConnection();
         }
 
-        public void UDPSend(byte[] tx_Strut, IPEndPoint destination)
+        public void UDPSend(byte[] tx_Packet, IPEndPoint destination)
         {
-            udpSock.SendTo(tx_Strut, broadcast);
+            udpSock.SendTo(tx_Packet, broadcast);
         }
 
         public byte[] UDPReceive(int port, IPEndPoint destination)
@@ -120,12 +120,12 @@ namespace PelvaZa.BaseComm
             tx_Packet[i++] = crc[1];
             tx_Packet[i++] = crc[0];
 
-            string Received1 = "UDP TX ";
+            string strTx = "UDP TX ";
             foreach (byte b in tx_Packet)
-                Received1 += string.Format("{0:X2}", b) + " ";
-            Received1 += "\r\n";
-            s_Log.Info(Received1);
-            Console.WriteLine(Received1);
+                strTx += string.Format("{0:X2}", b) + " ";
+            strTx += "\r\n";
+            s_Log.Info(strTx);
+            Console.WriteLine(strTx);
 
             return tx_Packet;
         }

@@ -15,14 +15,14 @@ namespace PelvaZa.BaseComm
             public byte messageLen;
             public byte TransponderID;
             public uint CoordinatorID;
-            public void ProtocolHostSet(ushort p1, TransactionDirection p2, byte p3, int p4, byte p5, uint p6)
+            public void ProtocolHostSet(ushort flag, TransactionDirection startByte, byte radio, int messageLen, byte transponderID, uint coordinatorID)
             {
-                this.flag = p1;
-                this.startByte = p2;
-                this.radio = p3;
-                this.TransponderID = p5;
-                this.messageLen = (byte)p4;
-                this.CoordinatorID = p6;
+                this.flag = flag;
+                this.startByte = startByte;
+                this.radio = radio;
+                this.TransponderID = transponderID;
+                this.messageLen = (byte)messageLen;
+                this.CoordinatorID = coordinatorID;
             }
         }
 

@@ -198,7 +198,7 @@ namespace PelvaZa.BaseComm.Tests
         {
             using (FakeCoordinator coordinator = new FakeCoordinator())
             {
-                Controller.ScanTransmitterStated = true;
+                Controller.ScanTransmitterStarted = true;
                 Controller.gTransmitterInformation.Clear();
                 Transmitters.Clear();
                 coordinator.Send("10 21 00 01 05 00 AB CD EF 40 01 02 03 01 00");
