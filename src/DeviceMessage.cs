@@ -229,8 +229,6 @@ namespace PelvaZa.BaseComm
                 newBtToSend[0] = btToSend[0];
                 for (int x = 1; x < btToSend.Count(); x++)
                 {
-                    if (x + matchCount >= newBtToSend.Count())
-                        break;
                     newBtToSend[x + matchCount] = btToSend[x];
                     // each 0x7E after the first flag byte is sent twice
                     if (btToSend[x] == SEDefinition.kFirstFlagByte)

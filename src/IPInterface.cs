@@ -723,8 +723,6 @@ namespace PelvaZa.BaseComm
 
                                     m_yLogIncomingBytes.Clear();
                                     AddDeviceMessage(m_iCoordinatorId);
-                                    m_eNxtRcvState = EnumRxMsgState.kGetFlagFirstByte;
-                                    break;
                                 }
                                 m_eNxtRcvState = EnumRxMsgState.kGetFlagFirstByte;
                             }
